@@ -371,9 +371,8 @@ namespace ParameterDispatcher
 
             // readWriteOrderDic maps a position in the sent sequence to the row index in the
             // caller's description array. Non-SG rows come first, then SG rows, which is the order
-            // the status events count in. For duplicates the first occurrence only sets the
-            // counter to 1 and adds no mapping on the write path, while the read path adds the
-            // mapping.
+            // the status events count in. For duplicates the first occurrence maps to the name's
+            // own key and sets the counter to 1, and later ones map to the suffixed keys.
             int ii = 0;
             foreach (IEC61850ParameterDescription param in sendList)
             {
@@ -387,6 +386,7 @@ namespace ParameterDispatcher
                     else
                     {
                         readWriteOrderCounterDic[param.Name] = 1;
+                        readWriteOrderDic.Add(ii, readAllParametersIndexDic[param.Name]);
                     }
                 }
                 else
@@ -406,6 +406,7 @@ namespace ParameterDispatcher
                     else
                     {
                         readWriteOrderCounterDic[param] = 1;
+                        readWriteOrderDic.Add(ii, readAllParametersIndexDic[param]);
                     }
                 }
                 else
@@ -691,6 +692,7 @@ namespace ParameterDispatcher
                     else
                     {
                         readWriteOrderCounterDic[param.Name] = 1;
+                        readWriteOrderDic.Add(ii, readAllParametersIndexDic[param.Name]);
                     }
                 }
                 else
@@ -710,6 +712,7 @@ namespace ParameterDispatcher
                     else
                     {
                         readWriteOrderCounterDic[param] = 1;
+                        readWriteOrderDic.Add(ii, readAllParametersIndexDic[param]);
                     }
                 }
                 else
