@@ -1904,7 +1904,21 @@ namespace ParameterDispatcher
 
         public PCMVerbCollection GetVerbs(IPCMNavigatorStructureObject nso)
         {
-            return null;
+            if (iedNavigatorStructureObject == null)
+                iedNavigatorStructureObject = GetParentIEDNso(nso);
+            kernel = iedNavigatorStructureObject.Kernel;
+            iParameterDataServer = (IParameterDataServer)kernel.GetServiceTool("ParameterDataServer");
+            PCMVerb rootVerb = new PCMVerb(resourceManager.GetString("settingGroup"));
+            rootVerb.Popup += new PCMVerbEventHandler(RootVerb_Popup);
+            for (int i = 1; i <= SettingGroupsInUse(); i++)
+            {
+                PCMVerb settingGroupVerb = new PCMVerb(resourceManager.GetString("settingGroup") + " " + i);
+                settingGroupVerb.Click += new PCMVerbEventHandler(SettingGroupVerb_Click);
+                rootVerb.PCMVerbs.Add(settingGroupVerb);
+            }
+            PCMVerbCollection verbs = new PCMVerbCollection();
+            verbs.Add(rootVerb);
+            return verbs;
         }
         private string GetSGSelectionAttributeName()
         {
