@@ -77,6 +77,18 @@ namespace Example
         }
 
         /// <summary>
+        /// The rows of a job: "NAME=VALUE" for a write, else names with no value.
+        /// </summary>
+        public static PCMParameterDescription[] Rows(bool write, string[] operands)
+        {
+            return Array.ConvertAll(operands, operand => new PCMParameterDescription
+            {
+                Name = operand.Split('=')[0],
+                Value = write ? operand.Substring(operand.IndexOf('=') + 1) : null
+            });
+        }
+
+        /// <summary>
         /// The data server's edited parameters of the rows; a NAME_SG_n row has those of NAME.
         /// </summary>
         public IEditedParameter[] EditedParameters(PCMParameterDescription[] rows)
@@ -111,11 +123,7 @@ namespace Example
                 List<string> operands = new List<string>();
                 while (i < args.Length && Array.IndexOf(commands, args[i]) < 0)
                     operands.Add(args[i++]);
-                PCMParameterDescription[] rows = operands.ConvertAll(operand => new PCMParameterDescription
-                {
-                    Name = operand.Split('=')[0],
-                    Value = command == "write" ? operand.Substring(operand.IndexOf('=') + 1) : null
-                }).ToArray();
+                PCMParameterDescription[] rows = HostWorld.Rows(command == "write", operands.ToArray());
                 switch (command)
                 {
                     case "--silent":

@@ -33,6 +33,11 @@ namespace DRAVEVIO.PCM.Communication
 
         public string GetSelectedIPAddress(IPCMNavigatorStructureObject nso)
         {
+            return IPAddressOf(nso);
+        }
+
+        internal static string IPAddressOf(IPCMNavigatorStructureObject nso)
+        {
             return nso != null && nso.Dso.HasProperty("IP") ? (string)nso.Dso.GetPropertyValue("IP") : null;
         }
 
@@ -129,7 +134,7 @@ namespace DRAVEVIO.PCM.Communication
 
         public IEDStatus GetStatus()
         {
-            return Device.At(new PCMCommunicationWrapper().GetSelectedIPAddress(nso)) != null ? IEDStatus.Online : IEDStatus.Offline;
+            return Device.At(PCMCommunicationWrapper.IPAddressOf(nso)) != null ? IEDStatus.Online : IEDStatus.Offline;
         }
     }
 
@@ -140,7 +145,7 @@ namespace DRAVEVIO.PCM.Communication
         /// </summary>
         public bool? IsDeviceOnline(IPCMNavigatorStructureObject nso)
         {
-            string ip = new PCMCommunicationWrapper().GetSelectedIPAddress(nso);
+            string ip = PCMCommunicationWrapper.IPAddressOf(nso);
             if (string.IsNullOrEmpty(ip))
                 return null;
             return Device.At(ip) != null;

@@ -60,11 +60,7 @@ namespace DispatcherTests
         /// </summary>
         public string[] Job(bool write, bool edited, params string[] rows)
         {
-            PCMParameterDescription[] description = Array.ConvertAll(rows, row => new PCMParameterDescription
-            {
-                Name = row.Split('=')[0],
-                Value = write ? row.Substring(row.IndexOf('=') + 1) : null
-            });
+            PCMParameterDescription[] description = HostWorld.Rows(write, rows);
             ReadyStatus = null;
             readyRows = null;
             Dispatcher.BeginSession(World.Relay);
