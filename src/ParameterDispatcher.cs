@@ -1323,7 +1323,8 @@ namespace ParameterDispatcher
                         {
                             sgParam.FunctionalConstrait = ConPackUtilities.GetFunctionalConstraint(param.Name, true, iedNavigatorStructureObject);
                             sgParam.Value = param.Value;
-                            WriteParameter(sgParam);
+                            if (!WriteParameter(sgParam))
+                                throw new Exception(writeJobStatus.ToString());
                         }
                         readParametersCounter++;
                     }
@@ -1812,7 +1813,7 @@ namespace ParameterDispatcher
 
         /// <summary>
         /// This throws only on AccessControlFailed. Other failures return false, and
-        /// ReadSGParameters ignores that return value.
+        /// ReadSGParameters then fails the setting-group pass.
         /// </summary>
         private bool WriteParameter(IEC61850ParameterDescription desc)
         {
@@ -2145,8 +2146,9 @@ namespace ParameterDispatcher
                 IEditedParameter param = null;
                 param = this.iParameterDataServer.GetEditedParameter(this.iedNavigatorStructureObject, paramName, true);
                 object value = null;
-                value = param.GetValue();
-                string activeSettingGroup = resourceManager.GetString("settingGroup") + " " + value.ToString();
+                if (param != null)
+                    value = param.GetValue();
+                string activeSettingGroup = resourceManager.GetString("settingGroup") + " " + Convert.ToString(value);
 
                 foreach (PCMVerb verb in ((PCMVerb)sender).PCMVerbs)
                 {
@@ -2171,6 +2173,7 @@ namespace ParameterDispatcher
         public void Exit()
         {
             string askUser = resourceManager.GetString("storeToMem");
+            Exception failure = null;
             // sendFlag means written edits may still be uncommitted. The user, or silent mode as
             // Yes, chooses whether to store them or throw them away. readFlag alone means a
             // reservation taken on read still has to be released.
@@ -2248,8 +2251,10 @@ namespace ParameterDispatcher
                     }
 
                 }
-                catch
+                catch (Exception e)
                 {
+                    this.EndSession();
+                    failure = e;
                 }
                 sendFlag = false;
                 readFlag = false;
@@ -2293,8 +2298,9 @@ namespace ParameterDispatcher
                             throw (new Exception(storeFailedStr));
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    failure = e;
                 }
                 try
                 {
@@ -2305,6 +2311,9 @@ namespace ParameterDispatcher
                 }
                 readFlag = false;
             }
+            // A failed store or release in silent mode reaches the caller after the session ended.
+            if (failure != null && SilentMode)
+                throw failure;
         }
 
         public int GetActiveSettingGroup(IPCMNavigatorStructureObject nso)

@@ -84,6 +84,17 @@ namespace DispatcherTests
         }
 
         [Fact]
+        public void ExitInSilentModeThatCannotStoreThrowsAndEndsTheSession()
+        {
+            Host host = StoppedWrite(true);
+            host.Device.Values.Remove("LD0.LLN0.SGCB.CnfEdit");
+
+            Assert.Throws<System.Exception>(() => host.Dispatcher.Exit());
+
+            Assert.False(host.Device.Reserved);
+        }
+
+        [Fact]
         public void ExitAnsweredNoDropsAStoppedWrite()
         {
             Host host = StoppedWrite(false);

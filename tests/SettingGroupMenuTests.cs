@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using DRAVEVIO.PCM.Communication;
 using DRAVEVIO.PCM.Data;
 using DRAVEVIO.PCM.PCMInterfaces;
+using DRAVEVIO.PCM.PCMInterfaces.Data.ParameterDataServer;
 using Example;
 using Xunit;
 
@@ -31,6 +32,18 @@ namespace DispatcherTests
             Assert.Equal("3", host.World.Relay.Dso.GetPropertyValue("IEDSelectedSG", "PD_IEDValue"));
             Assert.Equal(0, host.Sgcb("EditSG"));
             Assert.Equal(1, host.SettingGroupChanges);
+        }
+
+        [Fact]
+        public void PopupWithNoProjectGroupChecksNothing()
+        {
+            Host host = new Host();
+            host.World.Kernel.Tools["ParameterDataServer"] = new DataServer();
+            PCMVerb menu = host.Dispatcher.GetVerbs(host.World.Relay)[0];
+
+            menu.PerformPopup(host.World.Relay);
+
+            Assert.DoesNotContain(menu.PCMVerbs, verb => verb.Checked);
         }
 
         [Fact]
