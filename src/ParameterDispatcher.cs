@@ -1094,22 +1094,22 @@ namespace ParameterDispatcher
                     else
                         tmpDescriptions1 = tmpDescriptions;
                     if (ParameterJobReadyEvent != null) ParameterJobReadyEvent(ParameterJobStatus.SGChangeFailed, tmpDescriptions1);
+                    bool tmp = SilentMode;
                     try
                     {
                         // The release runs silent so that a stuck commit state does not stack a
                         // second dialog on the warning already shown. The previous mode is
                         // restored afterwards.
-                        bool tmp = SilentMode;
                         SilentMode = true;
                         if (!CommitSettingGroup(true))
                         {
                             MessageBox.Show(resourceManager.GetString("commitFailed"), caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                        SilentMode = tmp;
                     }
                     catch
                     {
                     }
+                    SilentMode = tmp;
                     return;
                 }
             }
@@ -2033,6 +2033,8 @@ namespace ParameterDispatcher
                             if (e.Nso.Dso.HasProperty("IEDSelectedSG", tableName))
                                 e.Nso.Dso.SetPropertyValue("IEDSelectedSG", tableName, selectedSgFromPopup.ToString());
                         }
+                        CommitSettingGroup(false);
+                        this.EndSession();
                         MessageBox.Show(msg1, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
@@ -2072,8 +2074,8 @@ namespace ParameterDispatcher
                         {
                         }
                         // The result is checked by reading ActSG again, not by trusting the write.
-                        // On a mismatch the project stores what the relay reports, which is -1
-                        // when the read fails.
+                        // On a mismatch the project stores what the relay reports, unless the
+                        // read fails (-1).
                         int i = ReadActiveSettingGroup();
                         if (i == Convert.ToInt32(selectedSgFromPopup.ToString()))
                         {
@@ -2097,13 +2099,16 @@ namespace ParameterDispatcher
                         {
                             new PCMToolMessage(resourceManager.GetString("sgChangeFailed"), Category.Warning);
                             success = false;
-                            param.SetValue(i.ToString());
-                            param.Save();
-                            string tableName = "PD_IEDValue";
-                            if (e.Nso.Dso.HasPropertyTable(tableName))
+                            if (i != -1)
                             {
-                                if (e.Nso.Dso.HasProperty("IEDSelectedSG", tableName))
-                                    e.Nso.Dso.SetPropertyValue("IEDSelectedSG", tableName, i.ToString());
+                                param.SetValue(i.ToString());
+                                param.Save();
+                                string tableName = "PD_IEDValue";
+                                if (e.Nso.Dso.HasPropertyTable(tableName))
+                                {
+                                    if (e.Nso.Dso.HasProperty("IEDSelectedSG", tableName))
+                                        e.Nso.Dso.SetPropertyValue("IEDSelectedSG", tableName, i.ToString());
+                                }
                             }
                         }
                         if (success)
@@ -2412,6 +2417,7 @@ namespace ParameterDispatcher
                             new PCMToolMessage("Can't find IP address.", Category.Debug);
                             success = false;
                         }
+                        pingSender.Dispose();
                     }
                     catch(Exception e)
                     {
