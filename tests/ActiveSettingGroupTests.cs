@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DispatcherTests
 {
-    // Job 5: tell the active setting group; job 6: tell whether an object has setting groups.
+    // Tell the active setting group, and whether an object has setting groups.
     public class ActiveSettingGroupTests
     {
         [Fact]

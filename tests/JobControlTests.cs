@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DispatcherTests
 {
-    // Job 4: the host's status-event handler controls a running job; job 8: Exit after it.
+    // The host's status-event handler controls a running job; Exit after it.
     public class JobControlTests
     {
         private const string ARtg = "LD0.TCTR1.ARtg";

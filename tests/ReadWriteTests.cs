@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DispatcherTests
 {
-    // Jobs 2 and 3: write parameters to the IED and read them back.
+    // Write parameters to the IED and read them back.
     public class ReadWriteTests
     {
         private const string Op = "LD0.PTOC1.Op";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DispatcherTests
 {
-    // Job 1: open and close a session with the IED.
+    // Open and close a session with the IED.
     public class SessionTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DispatcherTests
 {
-    // Job 7: change the active setting group from the menu.
+    // Change the active setting group from the menu.
     public class SettingGroupMenuTests
     {
         [Fact]
