@@ -141,12 +141,11 @@ namespace ParameterDispatcher
                 }
                 if (nso != null)
                 {
-                    Version PCMVersion = null;
-                    PCMVersion = nso.Kernel.PCMFrameVersion;
+                    Version PCMVersion = nso.Kernel.PCMFrameVersion;
                     int buildnum = -1;
                     // buildnum stays -1 when the build number cannot be parsed, and -1 passes the
                     // "<= 233" test, so the status wait below still runs.
-                    if (true == Int32.TryParse(nso.Kernel.ProductBuildNumber, out buildnum) == false)
+                    if (!Int32.TryParse(nso.Kernel.ProductBuildNumber, out buildnum))
                     {
                         buildnum = -1;
                     }
@@ -325,7 +324,6 @@ namespace ParameterDispatcher
             for (int i = 0; i < description.Length; i++)
             {
                 IEC61850ParameterDescription param = new IEC61850ParameterDescription();
-                param = new IEC61850ParameterDescription();
                 param.Name = description[i].Name;
                 param.FunctionalConstrait = ConPackUtilities.GetFunctionalConstraint(description[i].Name, true, iedNavigatorStructureObject);
                 param.Value = description[i].Value;
@@ -503,7 +501,6 @@ namespace ParameterDispatcher
             for (int i = 0; i < description.Length; i++)
             {
                 IEC61850ParameterDescription param = new IEC61850ParameterDescription();
-                param = new IEC61850ParameterDescription();
                 param.Name = description[i].Name;
                 param.FunctionalConstrait = ConPackUtilities.GetFunctionalConstraint(description[i].Name, false, iedNavigatorStructureObject);
                 param.Value = null;
@@ -634,7 +631,6 @@ namespace ParameterDispatcher
             for (int i = 0; i < description.Length; i++)
             {
                 IEC61850ParameterDescription param = new IEC61850ParameterDescription();
-                param = new IEC61850ParameterDescription();
                 param.Name = description[i].Name;
                 param.FunctionalConstrait = ConPackUtilities.GetFunctionalConstraint(description[i].Name, true, iedNavigatorStructureObject);
                 param.Value = description[i].Value;
@@ -783,7 +779,6 @@ namespace ParameterDispatcher
             for (int i = 0; i < description.Length; i++)
             {
                 IEC61850ParameterDescription param = new IEC61850ParameterDescription();
-                param = new IEC61850ParameterDescription();
                 param.Name = description[i].Name;
                 param.FunctionalConstrait = ConPackUtilities.GetFunctionalConstraint(description[i].Name, false, iedNavigatorStructureObject);
                 param.Value = null;
@@ -1166,8 +1161,7 @@ namespace ParameterDispatcher
                     if (String.Compare(parameter.Name, GetActiveSGSelectionAttributeName(), true) == 0 &&
                         parameter.Status != ParameterJobStatus.SGChangeFailed && parameter.Value != null)
                     {
-                        bool result = false;
-                        result = this.IsSettingGroupChanged(parameter.Name, parameter.Value.ToString());
+                        bool result = this.IsSettingGroupChanged(parameter.Name, parameter.Value.ToString());
 
                         // The SG and commit jobs swapped the wrapper's handlers and may have ended
                         // the session, so the session is opened again before more traffic.
@@ -1943,8 +1937,7 @@ namespace ParameterDispatcher
             bool activeGroupChanged = false;
             bool success = false;
             PCMVerb sg = (PCMVerb)selectedSg;
-            string paramName = null;
-            paramName = this.GetActiveSGSelectionAttributeName();
+            string paramName = this.GetActiveSGSelectionAttributeName();
 
             string letsConfirmUserStr = resourceManager.GetString("changeSettingGroup");
             string selectedSGInt = "";
@@ -1958,7 +1951,7 @@ namespace ParameterDispatcher
                 if (param == null)
                 {
                     string parameterNotPresenString = resourceManager.GetString("deviceNotConfigured");
-                    DialogResult paramNotPresentResult = MessageBox.Show(parameterNotPresenString, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(parameterNotPresenString, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else
                 {
@@ -2050,7 +2043,6 @@ namespace ParameterDispatcher
                             }
                             else
                             {
-                                success = false;
                                 new PCMToolMessage(resourceManager.GetString("sgSettingFailed"), Category.Warning);
                                 string paramName2 = iedNavigatorStructureObject.Caption;
                                 string msg1 = resourceManager.GetString("sgChangeFailed") + "\n" + resourceManager.GetString("editSGReserved") + " [" + paramName2 + "].";
@@ -2060,13 +2052,8 @@ namespace ParameterDispatcher
                             }
 
                             success = WriteActiveSettingGroup(Convert.ToInt32(selectedSgFromPopup.ToString()));
-                            if (success)
+                            if (!success)
                             {
-                                success = true;
-                            }
-                            else
-                            {
-                                success = false;
                                 new PCMToolMessage(resourceManager.GetString("SGSelectFailed"), Category.Warning);
                             }
                         }
@@ -2148,8 +2135,7 @@ namespace ParameterDispatcher
             {
 
                 paramName = this.GetActiveSGSelectionAttributeName();
-                IEditedParameter param = null;
-                param = this.iParameterDataServer.GetEditedParameter(this.iedNavigatorStructureObject, paramName, true);
+                IEditedParameter param = this.iParameterDataServer.GetEditedParameter(this.iedNavigatorStructureObject, paramName, true);
                 object value = null;
                 if (param != null)
                     value = param.GetValue();
@@ -2342,8 +2328,7 @@ namespace ParameterDispatcher
             {
                 try
                 {
-                    int tmp = int.Parse(value);
-                    return tmp;
+                    return int.Parse(value);
                 }
                 catch
                 {
@@ -2387,7 +2372,7 @@ namespace ParameterDispatcher
                         }
                         try
                         {
-                            ipaddress = communicationWrapper.GetSelectedIPAddress(iedNavigatorStructureObject); ;
+                            ipaddress = communicationWrapper.GetSelectedIPAddress(iedNavigatorStructureObject);
                         }
                         catch
                         {
@@ -2633,10 +2618,8 @@ namespace ParameterDispatcher
 
         private string GetConPackRootDirectory(IPCMNavigatorStructureObject nso)
         {
-            string currentDir = "";
-            
             // Get soon to be connection pack directory:
-            currentDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
+            string currentDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
 
             // verify directory with DLL name (PCM dll's are copied to CP directory) and go back one directory
             if (String.Compare(System.IO.Directory.GetParent(currentDir).Name,"PCMFrame",true) == 0)
@@ -2681,8 +2664,7 @@ namespace ParameterDispatcher
                 {
                     if (this.iedNavigatorStructureObject.Dso.HasProperty("IP"))
                     {
-                        string ip = "";
-                        ip = (string)this.iedNavigatorStructureObject.Dso.GetPropertyValue("IP");
+                        string ip = (string)this.iedNavigatorStructureObject.Dso.GetPropertyValue("IP");
                         if (!string.IsNullOrEmpty(ip))
                             return true;
                     }
