@@ -120,7 +120,7 @@ namespace ParameterDispatcher
         /// <param name="nso">The navigator structure object of the IED that the session will be connected to.</param>
         public void BeginSession(IPCMNavigatorStructureObject nso)
         {
-            Nullable<Boolean> isSimuOnline = false;
+            Nullable<Boolean> isDeviceOnline = false;
             // set IED navigator object
             iedNavigatorStructureObject = nso;
             bool dialup = false;
@@ -186,10 +186,10 @@ namespace ParameterDispatcher
                     communicationWrapper.Timeout = 6000;
                 }
                 CommunicationHelper communication = new CommunicationHelper();
-                isSimuOnline = communication.IsDeviceOnline(nso);
+                isDeviceOnline = communication.IsDeviceOnline(nso);
                 // Only a definite offline answer aborts. A null answer, meaning unknown, carries
                 // on and tries to reserve.
-                if (!(isSimuOnline.GetValueOrDefault()) && isSimuOnline.HasValue)
+                if (!(isDeviceOnline.GetValueOrDefault()) && isDeviceOnline.HasValue)
                 {
                     string noAnswerMsg = resourceManager.GetString("timeout");
                     throw new Exception(noAnswerMsg);
@@ -1056,13 +1056,13 @@ namespace ParameterDispatcher
                     // SGChangeFailed. The edit reservation is then released without storing
                     // anything.
                     tmpDescriptions = readAllParameters.ToArray();
-                    PCMParameterDescription[] tmpDescriptions1 = new PCMParameterDescription[tmpDescriptions.Length];
+                    PCMParameterDescription[] sgFailedDescriptions = new PCMParameterDescription[tmpDescriptions.Length];
 
                     if (possibleBooleanParameterList != null && possibleBooleanParameterList.Count > 0)
                     {
                         for (int i = 0; i < tmpDescriptions.Length; i++)
                         {
-                            tmpDescriptions1[i] = tmpDescriptions[i];
+                            sgFailedDescriptions[i] = tmpDescriptions[i];
                             try
                             {
                                 if (possibleBooleanParameterList.Contains(tmpDescriptions[i].Name))
@@ -1071,11 +1071,11 @@ namespace ParameterDispatcher
                                     {
                                         if (String.Compare(tmpDescriptions[i].Value.ToString(), "True", true) == 0)
                                         {
-                                            tmpDescriptions1[i].Value = "1";
+                                            sgFailedDescriptions[i].Value = "1";
                                         }
                                         else if (String.Compare(tmpDescriptions[i].Value.ToString(), "False", true) == 0)
                                         {
-                                            tmpDescriptions1[i].Value = "0";
+                                            sgFailedDescriptions[i].Value = "0";
                                         }
                                     }
                                 }
@@ -1087,9 +1087,9 @@ namespace ParameterDispatcher
                         possibleBooleanParameterList.Clear();
                     }
                     else
-                        tmpDescriptions1 = tmpDescriptions;
-                    if (ParameterJobReadyEvent != null) ParameterJobReadyEvent(ParameterJobStatus.SGChangeFailed, tmpDescriptions1);
-                    bool tmp = SilentMode;
+                        sgFailedDescriptions = tmpDescriptions;
+                    if (ParameterJobReadyEvent != null) ParameterJobReadyEvent(ParameterJobStatus.SGChangeFailed, sgFailedDescriptions);
+                    bool previousSilentMode = SilentMode;
                     try
                     {
                         // The release runs silent so that a stuck commit state does not stack a
@@ -1104,12 +1104,12 @@ namespace ParameterDispatcher
                     catch
                     {
                     }
-                    SilentMode = tmp;
+                    SilentMode = previousSilentMode;
                     return;
                 }
             }
 
-            PCMParameterDescription[] tmpDescriptions2 = new PCMParameterDescription[tmpDescriptions.Length];
+            PCMParameterDescription[] convertedDescriptions = new PCMParameterDescription[tmpDescriptions.Length];
 
             // Two-choice parameters come back as "True"/"False" but are stored as "1"/"0". Other
             // values, and values that are not strings, pass through unchanged.
@@ -1117,7 +1117,7 @@ namespace ParameterDispatcher
             {
                 for (int i = 0; i < tmpDescriptions.Length; i++)
                 {
-                    tmpDescriptions2[i] = tmpDescriptions[i];
+                    convertedDescriptions[i] = tmpDescriptions[i];
                     try
                     {
                         if (possibleBooleanParameterList.Contains(tmpDescriptions[i].Name))
@@ -1126,11 +1126,11 @@ namespace ParameterDispatcher
                             {
                                 if (String.Compare(tmpDescriptions[i].Value.ToString(), "True", true) == 0)
                                 {
-                                    tmpDescriptions2[i].Value = "1";
+                                    convertedDescriptions[i].Value = "1";
                                 }
                                 else if (String.Compare(tmpDescriptions[i].Value.ToString(), "False", true) == 0)
                                 {
-                                    tmpDescriptions2[i].Value = "0";
+                                    convertedDescriptions[i].Value = "0";
                                 }
                             }
                         }
@@ -1142,7 +1142,7 @@ namespace ParameterDispatcher
                 possibleBooleanParameterList.Clear();
             }
             else
-                tmpDescriptions2 = tmpDescriptions;
+                convertedDescriptions = tmpDescriptions;
 
             // set to null
             readAllParameters = null;
@@ -1156,7 +1156,7 @@ namespace ParameterDispatcher
                 // project table "PD_IEDValue" as "IEDSelectedSG". GetActiveSettingGroup then reads
                 // it from there without going online. IsSettingGroupChanged is called before the
                 // store, so the comparison still sees the old value.
-                foreach (PCMParameterDescription parameter in tmpDescriptions2)
+                foreach (PCMParameterDescription parameter in convertedDescriptions)
                 {
                     if (String.Compare(parameter.Name, GetActiveSGSelectionAttributeName(), true) == 0 &&
                         parameter.Status != ParameterJobStatus.SGChangeFailed && parameter.Value != null)
@@ -1219,7 +1219,7 @@ namespace ParameterDispatcher
                 {
                 }
             }
-            if (ParameterJobReadyEvent != null) ParameterJobReadyEvent(status, tmpDescriptions2);
+            if (ParameterJobReadyEvent != null) ParameterJobReadyEvent(status, convertedDescriptions);
             return;
         }
 
@@ -1939,19 +1939,19 @@ namespace ParameterDispatcher
             PCMVerb sg = (PCMVerb)selectedSg;
             string paramName = this.GetActiveSGSelectionAttributeName();
 
-            string letsConfirmUserStr = resourceManager.GetString("changeSettingGroup");
-            string selectedSGInt = "";
+            string confirmChangeStr = resourceManager.GetString("changeSettingGroup");
+            string iedActiveSGStr = "";
             IEditedParameter param = null;
             object selectedSgFromPopup = null;
 
-            DialogResult result = MessageBox.Show(letsConfirmUserStr, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+            DialogResult result = MessageBox.Show(confirmChangeStr, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (result == DialogResult.Yes)
             {
                 param = iParameterDataServer.GetEditedParameter(e.Nso, paramName, true);
                 if (param == null)
                 {
-                    string parameterNotPresenString = resourceManager.GetString("deviceNotConfigured");
-                    MessageBox.Show(parameterNotPresenString, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    string parameterNotPresentString = resourceManager.GetString("deviceNotConfigured");
+                    MessageBox.Show(parameterNotPresentString, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else
                 {
@@ -1967,15 +1967,15 @@ namespace ParameterDispatcher
                     // suffix and trailing spaces cut off first. For example, "Setting group 3 [x]"
                     // gives "3". Only single-digit groups work.
                     selectedSgFromPopup = temp.Substring(temp.Length - 1);
-                    Nullable<Boolean> keepRetrying;
+                    Nullable<Boolean> isDeviceOnline;
                     try
                     {
                         CommunicationHelper communication = new CommunicationHelper();
-                        keepRetrying = communication.IsDeviceOnline(e.Nso);
+                        isDeviceOnline = communication.IsDeviceOnline(e.Nso);
                         // activeGroupChanged is reused here to mean "offline or unknown". In that
                         // case only the project value is changed, and the user is told to read
                         // again later.
-                        if (keepRetrying.GetValueOrDefault() && keepRetrying.HasValue)
+                        if (isDeviceOnline.GetValueOrDefault() && isDeviceOnline.HasValue)
                             activeGroupChanged = false;
                         else
                             activeGroupChanged = true;
@@ -1991,8 +1991,8 @@ namespace ParameterDispatcher
                         DialogResult r = MessageBox.Show(warningStr, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                         if (r == DialogResult.No)
                             return;
-                        string paramName2 = iedNavigatorStructureObject.Caption;
-                        warningStr = resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + paramName2 + "].";
+                        string iedName = iedNavigatorStructureObject.Caption;
+                        warningStr = resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + iedName + "].";
                         MessageBox.Show(warningStr, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         param.SetValue(selectedSgFromPopup.ToString());
                         param.Save();
@@ -2012,12 +2012,12 @@ namespace ParameterDispatcher
                     }
                     // If the relay already runs the chosen group, the project value is brought in
                     // line and nothing is written.
-                    selectedSGInt = ReadActiveSettingGroup().ToString();
-                    if (selectedSGInt == selectedSgFromPopup.ToString())
+                    iedActiveSGStr = ReadActiveSettingGroup().ToString();
+                    if (iedActiveSGStr == selectedSgFromPopup.ToString())
                     {
-                        string paramName2 = iedNavigatorStructureObject.Caption;
-                        string msg1 = resourceManager.GetString("selectedSGAlreadyInIED") + " [" + paramName2 + "].";
-                        param.SetValue(selectedSGInt);
+                        string iedName = iedNavigatorStructureObject.Caption;
+                        string message = resourceManager.GetString("selectedSGAlreadyInIED") + " [" + iedName + "].";
+                        param.SetValue(iedActiveSGStr);
                         param.Save();
                         OnSettingGroupChanged(EventArgs.Empty);
                         string tableName = "PD_IEDValue";
@@ -2028,7 +2028,7 @@ namespace ParameterDispatcher
                         }
                         CommitSettingGroup(false);
                         this.EndSession();
-                        MessageBox.Show(msg1, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
                     {
@@ -2044,9 +2044,9 @@ namespace ParameterDispatcher
                             else
                             {
                                 new PCMToolMessage(resourceManager.GetString("sgSettingFailed"), Category.Warning);
-                                string paramName2 = iedNavigatorStructureObject.Caption;
-                                string msg1 = resourceManager.GetString("sgChangeFailed") + "\n" + resourceManager.GetString("editSGReserved") + " [" + paramName2 + "].";
-                                MessageBox.Show(msg1, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                string iedName = iedNavigatorStructureObject.Caption;
+                                string message = resourceManager.GetString("sgChangeFailed") + "\n" + resourceManager.GetString("editSGReserved") + " [" + iedName + "].";
+                                MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 
                                 return;
                             }
@@ -2063,11 +2063,11 @@ namespace ParameterDispatcher
                         // The result is checked by reading ActSG again, not by trusting the write.
                         // On a mismatch the project stores what the relay reports, unless the
                         // read fails (-1).
-                        int i = ReadActiveSettingGroup();
-                        if (i == Convert.ToInt32(selectedSgFromPopup.ToString()))
+                        int iedActiveSG = ReadActiveSettingGroup();
+                        if (iedActiveSG == Convert.ToInt32(selectedSgFromPopup.ToString()))
                         {
-                            string paramName2 = GetParentIEDNso(e.Nso).Caption;
-                            string message = resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + paramName2 + "].";
+                            string iedName = GetParentIEDNso(e.Nso).Caption;
+                            string message = resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + iedName + "].";
                             MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             param.SetValue(selectedSgFromPopup.ToString());
                             param.Save();
@@ -2086,15 +2086,15 @@ namespace ParameterDispatcher
                         {
                             new PCMToolMessage(resourceManager.GetString("sgChangeFailed"), Category.Warning);
                             success = false;
-                            if (i != -1)
+                            if (iedActiveSG != -1)
                             {
-                                param.SetValue(i.ToString());
+                                param.SetValue(iedActiveSG.ToString());
                                 param.Save();
                                 string tableName = "PD_IEDValue";
                                 if (e.Nso.Dso.HasPropertyTable(tableName))
                                 {
                                     if (e.Nso.Dso.HasProperty("IEDSelectedSG", tableName))
-                                        e.Nso.Dso.SetPropertyValue("IEDSelectedSG", tableName, i.ToString());
+                                        e.Nso.Dso.SetPropertyValue("IEDSelectedSG", tableName, iedActiveSG.ToString());
                                 }
                             }
                         }
@@ -2344,7 +2344,7 @@ namespace ParameterDispatcher
             {
             }
 
-            string description = "";
+            string iedActiveSGStr = "";
             if (IsObjectRDForCommunication())
             {
                 bool success = false;
@@ -2442,7 +2442,7 @@ namespace ParameterDispatcher
 
                 if (success)
                 {
-                    description = ReadActiveSettingGroup().ToString();
+                    iedActiveSGStr = ReadActiveSettingGroup().ToString();
                     if (communicationWrapper != null)
                         communicationWrapper.EndSession();
                 }
@@ -2450,10 +2450,10 @@ namespace ParameterDispatcher
 
             try
             {
-                if (!string.IsNullOrEmpty(description) && description != "-1")
+                if (!string.IsNullOrEmpty(iedActiveSGStr) && iedActiveSGStr != "-1")
                 {
                     this.isOnline = true;
-                    return Convert.ToInt32(description);
+                    return Convert.ToInt32(iedActiveSGStr);
                 }
                 else
                 {
@@ -2466,16 +2466,16 @@ namespace ParameterDispatcher
             // When the relay gives no usable value, this falls back to the edited ActSG parameter
             // in the data server, and returns -1 when that is missing or not numeric.
             kernel = iedNavigatorStructureObject.Kernel;
-            IPCMTool temptool = null;
+            IPCMTool dataServerTool = null;
             try
             {
-                temptool = kernel.GetServiceTool("ParameterDataServer");
+                dataServerTool = kernel.GetServiceTool("ParameterDataServer");
             }
             catch
             {
             }
-            if (temptool != null)
-                iParameterDataServer = (IParameterDataServer)temptool;
+            if (dataServerTool != null)
+                iParameterDataServer = (IParameterDataServer)dataServerTool;
             else
             {
                 String message = resourceManager.GetString("dataServerLoadfailure");
@@ -2631,13 +2631,13 @@ namespace ParameterDispatcher
         private bool IsObjectRDForCommunication()
         {
             IPCMNavigatorStructure[] nss = this.iedNavigatorStructureObject.Kernel.Navigator.GetStructures();
-            IPCMNavigatorStructure netWorkStructure = null;
+            IPCMNavigatorStructure networkStructure = null;
             bool isRDForCommunication = false;
             foreach (IPCMNavigatorStructure ns in nss)
             {
                 if (ns.StructureType.Equals(DataStructureType.Communication))
                 {
-                    netWorkStructure = ns;
+                    networkStructure = ns;
                     break;
                 }
             }
@@ -2647,7 +2647,7 @@ namespace ParameterDispatcher
                 // and has a non-empty "IP" property.
                 if (((DataStructureObject)this.iedNavigatorStructureObject.Dso).DataStructureTypeCollection.Contains(DataStructureType.Communication))
                 {
-                    if (netWorkStructure.GetObject(this.iedNavigatorStructureObject.Dso) != null)
+                    if (networkStructure.GetObject(this.iedNavigatorStructureObject.Dso) != null)
                         isRDForCommunication = true;
                 }
                 else
